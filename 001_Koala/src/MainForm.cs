@@ -101,7 +101,7 @@ namespace Koala
             Command ExCmd(Func<Construction> factory)
             {
                  var constr = factory();
-                 return new Command { MenuText = constr.Name, Shortcut = Keys.None, Executed = (s,e) => LoadExample(constr) };
+                 return new Command((s,e) => LoadExample(constr)) { MenuText = constr.Name, Shortcut = Keys.None };
             }
 
             // Menu
@@ -114,8 +114,8 @@ namespace Koala
                         Text = "&File",
                         Items =
                         {
-                            new Command { MenuText = "Open Construction...", Shortcut = Keys.Control | Keys.O, Executed = (s,e) => OpenConstruction() },
-                            new Command { MenuText = "Save Construction...", Shortcut = Keys.Control | Keys.S, Executed = (s,e) => SaveConstruction() },
+                            new Command((s,e) => OpenConstruction()) { MenuText = "Open Construction...", Shortcut = Keys.Control | Keys.O },
+                            new Command((s,e) => SaveConstruction()) { MenuText = "Save Construction...", Shortcut = Keys.Control | Keys.S },
                             new SeparatorMenuItem(),
                             new ButtonMenuItem
                             {
@@ -164,8 +164,8 @@ namespace Koala
                                 Text = "Units",
                                 Items =
                                 {
-                                    new Command { MenuText = "Metric (SI)", Executed = (s,e) => SetUnits(UnitSysEnum.Metric) },
-                                    new Command { MenuText = "Imperial (IP)", Executed = (s,e) => SetUnits(UnitSysEnum.Imperial) }
+                                    new Command((s,e) => SetUnits(UnitSysEnum.Metric)) { MenuText = "Metric (SI)" },
+                                    new Command((s,e) => SetUnits(UnitSysEnum.Imperial)) { MenuText = "Imperial (IP)" }
                                 }
                             }
                         }
@@ -175,8 +175,8 @@ namespace Koala
                         Text = "&Help",
                         Items =
                         {
-                            new Command { MenuText = "License Product", Executed = (s,e) => ImportLicense() },
-                            new Command { MenuText = "About...", Executed = (s,e) => ShowAbout() }
+                            new Command((s,e) => ImportLicense()) { MenuText = "License Product" },
+                            new Command((s,e) => ShowAbout()) { MenuText = "About..." }
 
                         }
                     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using KoalaSolver.Serialization;
-using KoalaSolver.Chronology;
 
 namespace KoalaRh
 {

@@ -4,14 +4,11 @@ using Rhino;
 using Rhino.UI;
 using Eto.Forms;
 using Eto.Drawing;
-using KoalaSolver.Units;
 using Koala;
 using Rhino.Geometry;
 
 
-using KoalaSolver.Chronology;
 using System.Collections.Generic;
-using Koala.Documents;
 using System.Linq;
 using KoalaRh.Controls;
 using KoalaSolver;

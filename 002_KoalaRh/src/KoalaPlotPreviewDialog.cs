@@ -299,8 +299,8 @@ namespace KoalaRh
                         null, // GlazingU
                         null, // Diff
                         isImperial,
-                        maxT,
                         minT,
+                        maxT,
                         null, // Sigma
                         true, // EnhancedQuality
                         legendConfig,

@@ -29,7 +29,7 @@ namespace KoalaRh
             if (doc == null) return;
             bool imp = IsImperial(doc);
             Koala.UnitSettings.SetSessionSystem(
-                imp ? Koala.UnitSysEnum.SI_IP : Koala.UnitSysEnum.SI
+                imp ? Koala.UnitSysEnum.Imperial : Koala.UnitSysEnum.Metric
             );
         }
 

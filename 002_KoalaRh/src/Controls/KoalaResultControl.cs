@@ -1,16 +1,12 @@
 using System;
 using System.IO;
-using KoalaRh.Commands;
 using Eto.Drawing;
 using Eto.Forms;
 using KoalaSolver;
-using KoalaRh.Core;
-using KoalaRh.License;
 using KOALAUI;
 using LicenseDialog = Koala.LicenseDialog;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using KoalaRh;
 
