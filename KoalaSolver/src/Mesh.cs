@@ -13,6 +13,19 @@ namespace KoalaSolver
         public double Temperature { get; set; }
         /// <summary>Relative humidity, %.</summary>
         public double Rh { get; set; }
+
+        /// <summary>
+        /// Lumped conductance from this node to the interior air, W/K per m of depth (the interior
+        /// face and any interior-zone boundary slot it touches, 1/Rs times half the length of each
+        /// surface edge at the node). Written by Solver.Solve; read by Solver.CalculateFemUValue.
+        /// </summary>
+        public double InteriorConductance { get; set; }
+
+        /// <summary>
+        /// The interior air temperature behind InteriorConductance, °C (conductance-weighted where
+        /// the node touches more than one interior boundary). Written by Solver.Solve.
+        /// </summary>
+        public double InteriorAirTemperature { get; set; }
     }
 
     /// <summary>
