@@ -11,23 +11,14 @@ namespace Koala.Tests
 {
     public class PictureTests
     {
-        /// <summary>A 1 m strip of brick and insulation, meshed 10 × 6, with a linear temperature profile.</summary>
+        /// <summary>A solved 1 m strip of brick and insulation (−10 °C outside, 20 °C inside).</summary>
         private static (Construction, List<Node>, List<Element>) Wall()
         {
-            var c = new Construction { Name = "Test wall", UnitLength = 1.0 };
+            var c = new Construction { Name = "Test wall", UnitLength = 1.0, TargetElementSize = 0.02 };
             c.Layers.Add(new HomogeneousLayer(0.1, Material.Brick));
             c.Layers.Add(new HomogeneousLayer(0.2, Material.Insulation));
-            var nodes = new List<Node>();
-            var elements = new List<Element>();
-            for (int j = 0; j <= 6; j++)
-                for (int i = 0; i <= 10; i++)
-                    nodes.Add(new Node { Id = nodes.Count, X = i * 0.1, Y = j * 0.05, Temperature = -10 + 30 * j / 6.0, Rh = 50 });
-            for (int j = 0; j < 6; j++)
-                for (int i = 0; i < 10; i++)
-                {
-                    int a = j * 11 + i, layer = j < 2 ? 0 : 1;
-                    elements.Add(new Element { NodeIds = new[] { a, a + 1, a + 12, a + 11 }, Slot = c.Layers[layer].BaseSlot, LayerIndex = layer });
-                }
+            Solver.Discretize(c, out var nodes, out var elements);
+            Solver.Solve(c, nodes, elements);
             return (c, nodes, elements);
         }
 
