@@ -40,7 +40,7 @@ namespace Koala.Tests
             var vent = new BoundaryCondition("Vent", -10, 0.13, 80, "#9FC5E8") { Zone = BoundaryZone.Exterior };
             var c = new Construction { UnitLength = 1.0, Rsi = 0.10, Rse = 0.04 };
             c.Layers.Add(new HomogeneousLayer(0.02, Mat("deck", 0.13)));
-            c.Layers.Add(new HomogeneousLayer(0.05, new MaterialSlot(vent)));
+            c.Layers.Add(new HomogeneousLayer(0.05, new KoalaSolver.MaterialSlot(vent)));
             c.Layers.Add(new HomogeneousLayer(0.2, Mat("ins", 0.04)));
 
             Assert.Equal(1.0 / (0.13 + 0.2 / 0.04 + 0.10), c.CalculateUValue(), 9);
@@ -52,7 +52,7 @@ namespace Koala.Tests
             var vent = new BoundaryCondition("Vent", -5, 0.13, 85, "#9FC5E8") { Zone = BoundaryZone.Exterior, Description = "cavity" };
             var c = new Construction { Name = "All kinds", UnitLength = 1.2, TargetElementSize = 0.004, IndoorRelativeHumidity = 55 };
             c.Layers.Add(new HomogeneousLayer(0.1, Material.Brick));
-            c.Layers.Add(new InhomogeneousLayer(0.05, new MaterialSlot(vent), Material.Timber, 0.04, 0.56, 0.1));
+            c.Layers.Add(new InhomogeneousLayer(0.05, new KoalaSolver.MaterialSlot(vent), Material.Timber, 0.04, 0.56, 0.1));
             c.Layers.Add(new ProfileStudLayer(0.14, Material.MineralWool, Material.Steel, Material.Insulation, StudProfileType.C, 0.05, 0.55, 0.002, 0.001, 0.2)
             {
                 Rotation = ProfileRotation.R90, FlipX = true
