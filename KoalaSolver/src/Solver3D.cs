@@ -309,7 +309,7 @@ namespace KoalaSolver
             {
                 if (palette[id - 1].IsMaterial) delta[id] = Delta0 / Math.Max(palette[id - 1].Material.Value.Mu, 1e-3);
                 var bc = palette[id - 1].BoundaryCondition;
-                if (bc != null) pFixed[id] = bc.RelativeHumidity / 100.0 * SaturationPressure(bc.Temperature);
+                if (bc != null) pFixed[id] = Glaser2D.VapourPressure(bc);
             }
 
             var t = grid.Temperatures;
@@ -325,15 +325,11 @@ namespace KoalaSolver
             {
                 var c = grid.ContentAt(v);
                 grid.Rh[v] = c == null ? VoxelGrid.NoValue : c.IsBoundaryCondition ? c.BoundaryCondition.RelativeHumidity
-                    : unknownOf[v] >= 0 ? 100.0 * p[unknownOf[v]] / SaturationPressure(t[v]) : VoxelGrid.NoValue;
+                    : unknownOf[v] >= 0 ? 100.0 * p[unknownOf[v]] / Glaser2D.SaturationPressure(t[v]) : VoxelGrid.NoValue;
                 condensation |= c != null && c.IsMaterial && grid.Rh[v] >= 100;
             }
             progress?.Invoke(condensation ? "Vapour: some voxels reach 100 % RH (condensation risk)" : "Vapour: no voxel reaches 100 % RH");
         }
-
-        /// <summary>Saturation vapour pressure over water (T ≥ 0 °C) or ice, Pa (ISO 13788).</summary>
-        public static double SaturationPressure(double t) =>
-            t >= 0 ? 610.5 * Math.Exp(17.269 * t / (237.3 + t)) : 610.5 * Math.Exp(21.875 * t / (265.5 + t));
 
         /// <summary>
         /// Unknown number per voxel for the material voxels connected (through material faces) to a
