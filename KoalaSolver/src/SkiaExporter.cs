@@ -54,21 +54,31 @@ namespace KoalaSolver
         {
             string ext = format == ExportFormat.Pdf ? ".pdf" : format == ExportFormat.Svg ? ".svg" : ".png";
             using var stream = File.Create(basePath + ext);
+            WriteToStream(pic.Width, pic.Height, pic.Draw, stream, format);
+        }
+
+        /// <summary>
+        /// Draws a picture of the given size into the stream as PNG, PDF or SVG.
+        /// </summary>
+        internal static void WriteToStream(int width, int height, Action<SKCanvas> draw, Stream stream, ExportFormat format)
+        {
             if (format == ExportFormat.Pdf)
             {
                 using var doc = SKDocument.CreatePdf(stream);
-                pic.Draw(doc.BeginPage(pic.Width, pic.Height));
+                draw(doc.BeginPage(width, height));
                 doc.EndPage();
                 doc.Close();
             }
             else if (format == ExportFormat.Svg)
             {
-                using var canvas = SKSvgCanvas.Create(SKRect.Create(pic.Width, pic.Height), stream);
-                pic.Draw(canvas);
+                using var canvas = SKSvgCanvas.Create(SKRect.Create(width, height), stream);
+                draw(canvas);
             }
             else
             {
-                using var image = Render(pic);
+                using var surface = SKSurface.Create(new SKImageInfo(width, height));
+                draw(surface.Canvas);
+                using var image = surface.Snapshot();
                 using var data = image.Encode(SKEncodedImageFormat.Png, 100);
                 data.SaveTo(stream);
             }

@@ -55,26 +55,7 @@ namespace KoalaSolver
         {
             if (slice == null) throw new ArgumentNullException(nameof(slice));
             var pic = new Picture(slice, mode, colormap, imperial, minVal, maxVal, enhanced, legend ?? new LegendConfiguration(), viewScale);
-            if (format == ExportFormat.Pdf)
-            {
-                using var doc = SKDocument.CreatePdf(stream);
-                pic.Draw(doc.BeginPage(pic.Width, pic.Height));
-                doc.EndPage();
-                doc.Close();
-            }
-            else if (format == ExportFormat.Svg)
-            {
-                using (var canvas = SKSvgCanvas.Create(SKRect.Create(pic.Width, pic.Height), stream))
-                    pic.Draw(canvas);
-            }
-            else
-            {
-                using var surface = SKSurface.Create(new SKImageInfo(pic.Width, pic.Height));
-                pic.Draw(surface.Canvas);
-                using var image = surface.Snapshot();
-                using var data = image.Encode(SKEncodedImageFormat.Png, 100);
-                data.SaveTo(stream);
-            }
+            SkiaExporter.WriteToStream(pic.Width, pic.Height, pic.Draw, stream, format);
         }
 
         private class Picture
