@@ -42,6 +42,12 @@ namespace Eto.GtkSharp
 
         Widget Widget => Value("Widget") as Widget;
 
+        static void Print(string line)
+        {
+            Platform.Shown.Enqueue(line);
+            StdOut.WriteLine(line);
+        }
+
         string Text(string name) => Value(name) as string ?? "";
 
         object Value(string name)
@@ -86,7 +92,7 @@ namespace Eto.GtkSharp
                         app.MainForm.Show();
                     return null;
                 case "Show" when this is Form.IHandler:
-                    StdOut.WriteLine($"[Form] {Text("Title")}");
+                    Print($"[Form] {Text("Title")}");
                     Shown();
                     return null;
                 case "ShowModal" or "ShowModalAsync" when this is Dialog.IHandler:
@@ -297,7 +303,7 @@ namespace Eto.GtkSharp
         void ShowModal()
         {
             var dialog = (Dialog)Widget;
-            StdOut.WriteLine($"[Dialog] {Text("Title")} ({dialog.GetType().Name})");
+            Print($"[Dialog] {Text("Title")} ({dialog.GetType().Name})");
             Shown();
             if (Platform.DialogAnswers.TryDequeue(out var answer))
                 answer(dialog);
@@ -309,7 +315,7 @@ namespace Eto.GtkSharp
             var buttons = (MessageBoxButtons)Get("Buttons", typeof(MessageBoxButtons));
             if (!Platform.MessageBoxAnswers.TryDequeue(out var result))
                 result = buttons == MessageBoxButtons.OK ? DialogResult.Ok : buttons == MessageBoxButtons.YesNo ? DialogResult.No : DialogResult.Cancel;
-            StdOut.WriteLine($"[MessageBox {Get("Type", typeof(MessageBoxType))}] {Text("Caption")}: {Text("Text")} -> {result}");
+            Print($"[MessageBox {Get("Type", typeof(MessageBoxType))}] {Text("Caption")}: {Text("Text")} -> {result}");
             return result;
         }
 
@@ -328,7 +334,7 @@ namespace Eto.GtkSharp
                         values["Filenames"] = new[] { path };
                     }
                 }
-            StdOut.WriteLine($"[{type.DeclaringType.Name}] {Text("Title")} -> {path ?? "Cancel"}");
+            Print($"[{type.DeclaringType.Name}] {Text("Title")} -> {path ?? "Cancel"}");
             return path != null ? DialogResult.Ok : DialogResult.Cancel;
         }
     }

@@ -1,8 +1,8 @@
 // Headless stand-in for Eto's platform (the real Eto.Gtk platform package is not served here).
 // Platform.Detect finds this class on Linux by its name, "Eto.GtkSharp.Platform, Eto.Gtk". Every Eto
 // handler interface is served by one generic proxy (HandlerProxy.cs); nothing is drawn on screen.
-// Message boxes and dialogs print what they show to standard output and return the answer a test
-// queued here; with nothing queued, the user closed them.
+// Message boxes and dialogs print what they show to standard output (and to Shown) and return the
+// answer a test queued here; with nothing queued, the user closed them.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -23,6 +23,9 @@ namespace Eto.GtkSharp
 
         /// <summary>What the user does while a modal dialog is shown (e.g. click its buttons).</summary>
         public static readonly ConcurrentQueue<Action<Dialog>> DialogAnswers = new ConcurrentQueue<Action<Dialog>>();
+
+        /// <summary>What was shown (forms, dialogs, message boxes, file dialogs), one line each as printed.</summary>
+        public static readonly ConcurrentQueue<string> Shown = new ConcurrentQueue<string>();
 
         static readonly ConcurrentDictionary<(Type, string), MethodInfo[]> OnMethods = new ConcurrentDictionary<(Type, string), MethodInfo[]>();
 
