@@ -62,15 +62,7 @@ namespace Koala.Tests
         [Fact]
         public void EveryExampleMenuEntryLoadsItsConstruction()
         {
-            var examples = new[]
-            {
-                ConstructionExamples.GetUSFramingWall("2x6", 0.4064, 2), ConstructionExamples.GetUSFramingWall("2x8", 0.4064, 2),
-                ConstructionExamples.GetUSFramingWall("2x6", 0.6096, 2), ConstructionExamples.GetUSFramingWall("2x8", 0.6096, 2),
-                ConstructionExamples.GetCZ6AUnventedRoof(0.4064, 2), ConstructionExamples.GetCZ6AUnventedRoof(0.6096, 2),
-                ConstructionExamples.GetCZ6AVentedRoof(0.4064, 2), ConstructionExamples.GetCZ6AVentedRoof(0.6096, 2),
-                ConstructionExamples.GetMetricTimberFrameWall(0.625, 2), ConstructionExamples.GetMetricTimberRoof(0.625, 2),
-                ConstructionExamples.GetMetricMasonryWall(), ConstructionExamples.GetMetricConcreteSlabFloor(),
-            }.ToDictionary(e => e.Name);
+            var examples = ModelTests.MenuExamples().ToDictionary(e => e.Name);
             var menu = (ButtonMenuItem)((ButtonMenuItem)Form.Menu.Items.First(i => i.Text == "&File")).Items.First(i => i.Text == "Examples");
             var entries = menu.Items.OfType<ButtonMenuItem>().SelectMany(g => g.Items.OfType<ButtonMenuItem>()).ToList();
             Assert.Equal(12, entries.Count);

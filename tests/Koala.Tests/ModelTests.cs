@@ -119,20 +119,22 @@ namespace Koala.Tests
             Assert.NotEqual(At(0.05, 0.95, ProfileRotation.R90), At(0.95, 0.05, ProfileRotation.R90));
         }
 
+        /// <summary>The twelve examples of the main window's File > Examples menu.</summary>
+        internal static Construction[] MenuExamples() => new[]
+        {
+            ConstructionExamples.GetUSFramingWall("2x6", 0.4064, 2), ConstructionExamples.GetUSFramingWall("2x8", 0.4064, 2),
+            ConstructionExamples.GetUSFramingWall("2x6", 0.6096, 2), ConstructionExamples.GetUSFramingWall("2x8", 0.6096, 2),
+            ConstructionExamples.GetCZ6AUnventedRoof(0.4064, 2), ConstructionExamples.GetCZ6AUnventedRoof(0.6096, 2),
+            ConstructionExamples.GetCZ6AVentedRoof(0.4064, 2), ConstructionExamples.GetCZ6AVentedRoof(0.6096, 2),
+            ConstructionExamples.GetMetricTimberFrameWall(0.625, 2), ConstructionExamples.GetMetricTimberRoof(0.625, 2),
+            ConstructionExamples.GetMetricMasonryWall(), ConstructionExamples.GetMetricConcreteSlabFloor()
+        };
+
         [Fact]
         public void EveryExampleHasItsOwnNameAndBaysSetItsWidth()
         {
-            var all = new[]
-            {
-                ConstructionExamples.GetUSFramingWall("2x6", 0.4064, 2), ConstructionExamples.GetUSFramingWall("2x8", 0.4064, 2),
-                ConstructionExamples.GetUSFramingWall("2x6", 0.6096, 2), ConstructionExamples.GetUSFramingWall("2x8", 0.6096, 2),
-                ConstructionExamples.GetCZ6AUnventedRoof(0.4064, 2), ConstructionExamples.GetCZ6AUnventedRoof(0.6096, 2),
-                ConstructionExamples.GetCZ6AVentedRoof(0.4064, 2), ConstructionExamples.GetCZ6AVentedRoof(0.6096, 2),
-                ConstructionExamples.GetMetricTimberFrameWall(0.625, 2), ConstructionExamples.GetMetricTimberRoof(0.625, 2),
-                ConstructionExamples.GetMetricMasonryWall(), ConstructionExamples.GetMetricConcreteSlabFloor(),
-                ConstructionExamples.GetDefaultConstruction()
-            };
-            Assert.Equal(all.Length, new HashSet<string>(System.Array.ConvertAll(all, c => c.Name)).Count);
+            var all = new List<Construction>(MenuExamples()) { ConstructionExamples.GetDefaultConstruction() };
+            Assert.Equal(all.Count, new HashSet<string>(all.ConvertAll(c => c.Name)).Count);
             Assert.Equal(0.6096 * 2, all[2].UnitLength, 9);
             Assert.All(all, c => Assert.InRange(c.CalculateUValue(), 0.1, 1.0));
             Assert.Contains(all[6].Layers, l => l.BaseSlot.IsBoundary);
