@@ -133,7 +133,7 @@ namespace KoalaSolver
                             list.AddRange(mode == VisualizationType.HeatFlux ? new[] { _values[i] } : elements[i].NodeIds.Select(n => _values[n]));
                     _min = min.HasValue ? ToDisplay(min.Value) : list.Count > 0 ? list.Min() : 0;
                     _max = max.HasValue ? ToDisplay(max.Value) : list.Count > 0 ? list.Max() : 1;
-                    if (Math.Abs(_max - _min) < 1e-9) { _min -= 0.5; _max += 0.5; }
+                    if (Math.Abs(_max - _min) < 1e-6 * Math.Max(1, Math.Abs(_min) + Math.Abs(_max))) { _min -= 0.5; _max += 0.5; }
                 }
 
                 _sideW = Math.Max(_font.MeasureText("Exterior"), _font.MeasureText("Interior")) + 3 * Gap;

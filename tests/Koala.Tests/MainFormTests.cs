@@ -465,9 +465,9 @@ namespace Koala.Tests
             OnDialog<AboutDialog>(d =>
             {
                 Assert.Contains(d.Children.OfType<Label>(), l => l.Text == "KOALA");
-                Assert.Contains(d.Children.OfType<Label>(), l => l.Text.StartsWith("Version "));
+                Assert.Contains(d.Children.OfType<Label>(), l => l.Text == "Version 1.0.9");
                 Assert.NotNull(Find<ImageView>(d).Image);
-                Assert.NotEmpty(Find<TextArea>(d).Text);
+                Assert.Equal("Copyright © 2025, Koala", Find<TextArea>(d).Text.Trim());
                 Click(d, "Close");
             });
             Menu("Help", "About...");

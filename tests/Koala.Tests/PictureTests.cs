@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using KoalaSolver;
@@ -41,24 +42,34 @@ namespace Koala.Tests
             Assert.Matches(@"^\s*<(\?xml|svg)", ExportText(ExportFormat.Svg, false));
         }
 
-        [Fact]
-        public void TemperaturePictureIsWarmInsideAndColdOutside()
+        /// <summary>The false-colour pixels of a column through the section, exterior (top) first.</summary>
+        private static List<SKColor> Column(VisualizationType mode)
         {
             var (c, nodes, elements) = Wall();
-            using var image = SkiaExporter.ExportToImage(c, nodes, elements, VisualizationType.Temperature, Colormap.Viridis, null, null, true, false);
+            using var image = SkiaExporter.ExportToImage(c, nodes, elements, mode, Colormap.Viridis, null, null, true, false);
             using var bitmap = SKBitmap.FromImage(image);
-            // The false-colour pixels of a column through the section, exterior (top) first.
             var field = new List<SKColor>();
             for (int y = 0; y < bitmap.Height; y++)
             {
                 var p = bitmap.GetPixel(300, y);
                 if (p.Red != p.Green || p.Green != p.Blue) field.Add(p);
             }
+            return field;
+        }
+
+        [Fact]
+        public void TemperaturePictureIsWarmInsideAndColdOutsideAndTheUniformFluxIsOneColour()
+        {
+            var field = Column(VisualizationType.Temperature);
             SKColor cold = ColorMapper.GetColor(0, 0, 1, Colormap.Viridis), warm = ColorMapper.GetColor(1, 0, 1, Colormap.Viridis);
             double Distance(SKColor a, SKColor b) => Math.Abs(a.Red - b.Red) + Math.Abs(a.Green - b.Green) + Math.Abs(a.Blue - b.Blue);
             Assert.True(field.Count > 100);
             Assert.True(Distance(field[2], cold) < Distance(field[2], warm));
             Assert.True(Distance(field[^3], warm) < Distance(field[^3], cold));
+            // A homogeneous wall carries the same flux everywhere: one colour but for the layers' outline,
+            // its round-off not spread over the colours.
+            var flux = Column(VisualizationType.HeatFlux);
+            Assert.True(flux.GroupBy(p => p).Max(g => g.Count()) > 0.95 * flux.Count);
         }
 
         [Fact]
