@@ -789,10 +789,11 @@ namespace KoalaRh
             if (!_states.TryGetValue(doc.RuntimeSerialNumber, out var state)) return;
             if (state.Grid == null) return;
 
-            // Ensure latest mesh
+            // Ensure latest mesh and legend
             if (state.Dirty || state.CachedMesh == null)
             {
                 RebuildMesh(doc, state);
+                RebuildLegend(doc, state);
             }
 
             // Defines Layer

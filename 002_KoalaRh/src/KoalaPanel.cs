@@ -479,11 +479,6 @@ namespace KoalaRh
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null) return;
             
-            // The progress bar and cancel button are shown before the license check.
-            SimProgressBar.Visible = true;
-            SimProgressBar.Value = 0;
-            _btnCancelSim.Visible = true;
-            
             // Check License
             if (!LicenseCheck.IsValidLicenseAvailable())
             {
@@ -491,6 +486,9 @@ namespace KoalaRh
                 dlg.ShowModal(this);
                 return;
             }
+            SimProgressBar.Visible = true;
+            SimProgressBar.Value = 0;
+            _btnCancelSim.Visible = true;
 
             // A new token source per run; the cancel button cancels only the run currently in
             // progress.

@@ -179,6 +179,7 @@ namespace Koala.Tests
             OnDialog<LicenseDialog>(d => Click(d, "Close"));
             Click(Host.Panel, "Simulate");
             Assert.Empty(Platform.DialogAnswers);
+            Assert.False(Host.Panel.SimProgressBar.Visible || Find<Button>(Host.Panel, "✕").Visible);
             Assert.DoesNotContain("Starting simulation", Find<TextArea>(Host.Panel).Text);
             Assert.Null(Field<VoxelGrid>(Host.Panel, "_lastGrid"));
         }
@@ -249,10 +250,14 @@ namespace Koala.Tests
         public async Task BakeSliceAddsTheSliceAndItsLegendToTheDocument()
         {
             var (_, doc) = await ShowResults();
+            Click(Results, "👁️");
             Click(Results, "🍳");
             var baked = doc.Objects.FindByLayer(doc.Layers.FindName("KoalaSlice"));
             Assert.Contains(baked, o => o.Attributes.Name.StartsWith($"Koala_Slice_Z_{Results.SliceIndex}_") && o.Geometry is Mesh);
             Assert.Contains(baked, o => o.Geometry is TextEntity t && t.PlainText == "Temp. [°C]");
+            doc.Views.Redraw();
+            Assert.Empty(doc.Views.LastDrawn.FalseColorMeshes);
+            Click(Results, "❌");
         }
 
         [Fact]
@@ -313,6 +318,10 @@ namespace Koala.Tests
         public async Task LegendSettingsAreSavedWithTheDocumentAndUsedWhenItIsShownAgain()
         {
             var (_, doc) = await ShowResults();
+            var drawn = Texts(doc);
+            OnDialog<LegendSettingsDialog>(d => { After<NumericStepper>(d, "Tick Count").Value = 10; Click(d, "Cancel"); });
+            Click(Results, "⚙️");
+            Assert.Equal(drawn, Texts(doc));
             OnDialog<LegendSettingsDialog>(d =>
             {
                 var ramp = After<DropDown>(d, "Color Ramp");
@@ -338,6 +347,8 @@ namespace Koala.Tests
             Assert.Empty(other.Views.LastDrawn.FalseColorMeshes);
             Platform.FileDialogAnswers.Enqueue(path);
             Click(Results, "📂");
+            Host.Show(Host.Wall(false));
+            Host.Show(other);
             Assert.Contains($"U-Value: {grid.UValue:F3} W/m²K", Texts(other));
         }
 

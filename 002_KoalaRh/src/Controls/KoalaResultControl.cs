@@ -364,6 +364,11 @@ namespace KoalaRh.Controls
                 doc.Views.Redraw();
                 UpdateResultView();
             }
+            else // On Cancel the conduit takes the stored settings back from the live edits.
+            {
+                _conduit.Settings = KoalaDocumentData.Load(doc).LegendSettings;
+                doc.Views.Redraw();
+            }
         }
 
         private void OnAbout(object sender, EventArgs e)
@@ -389,9 +394,10 @@ namespace KoalaRh.Controls
             else if (_viewPlaneDropDown.SelectedIndex == 2) axis = Axis.X;
 
             // The slice is rebuilt for the current cut before baking, so it bakes correctly even
-            // when 3D display is off and the conduit is empty.
+            // when 3D display is off and the conduit is empty; it is emptied again afterwards.
             _conduit.UpdateSlice(doc.RuntimeSerialNumber, _currentGrid, axis, index, _currentVizMode);
             _conduit.BakeToDocument(doc);
+            if (!_showIn3D) _conduit.Clear(doc.RuntimeSerialNumber);
             RhinoApp.WriteLine("Slice baked.");
         }
 
@@ -428,7 +434,7 @@ namespace KoalaRh.Controls
                 var grid = VoxelGrid.Load(dialog.FileName);
                 if (grid != null)
                 {
-                    SetResults(grid);
+                    FindParent<KoalaPanel>().SetResults(grid);
                 }
             }
         }
