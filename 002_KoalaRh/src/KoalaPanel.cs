@@ -422,9 +422,9 @@ namespace KoalaRh
                 double sz = dims.Z * scale;
 
                 // Each axis gets at least one cell, so flat or zero-thickness extents still count.
-                int nx = Math.Max(1, (int)Math.Ceiling(sx / voxel));
-                int ny = Math.Max(1, (int)Math.Ceiling(sy / voxel));
-                int nz = Math.Max(1, (int)Math.Ceiling(sz / voxel));
+                int nx = Solver3D.CellCount(sx, voxel);
+                int ny = Solver3D.CellCount(sy, voxel);
+                int nz = Solver3D.CellCount(sz, voxel);
                 
                 // Multiplied as long so large grids do not overflow int.
                 long total = (long)nx * ny * nz;

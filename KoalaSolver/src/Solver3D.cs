@@ -44,7 +44,7 @@ namespace KoalaSolver
                     lo[0] = Math.Min(lo[0], p.X); lo[1] = Math.Min(lo[1], p.Y); lo[2] = Math.Min(lo[2], p.Z);
                     hi[0] = Math.Max(hi[0], p.X); hi[1] = Math.Max(hi[1], p.Y); hi[2] = Math.Max(hi[2], p.Z);
                 }
-            int Cells(int a) => Math.Max(1, (int)Math.Ceiling((hi[a] - lo[a]) / voxelSize - 1e-6));
+            int Cells(int a) => CellCount(hi[a] - lo[a], voxelSize);
             int nx = Cells(0), ny = Cells(1), nz = Cells(2);
             long total = (long)nx * ny * nz;
             if (total > MaxVoxels)
@@ -90,6 +90,14 @@ namespace KoalaSolver
             progress?.Invoke($"{filled:N0} voxels filled with {grid.ContentPalette.Count} contents; interior contact {grid.ContactArea:0.####} m²");
             return grid;
         }
+
+        /// <summary>
+        /// Voxels along an extent, at least one. Mesh vertices are single precision, so an extent of
+        /// a whole number of voxels may come out a little over it (0.3 m at 0.01 m: 30.0000012). A
+        /// thousandth of a voxel is let go (enough up to some 8000 voxels from the origin); no voxel
+        /// centre lies in it.
+        /// </summary>
+        public static int CellCount(double extent, double voxelSize) => Math.Max(1, (int)Math.Ceiling(extent / voxelSize - 1e-3));
 
         private static void FillVolume(VoxelGrid g, MeshGroup mesh, ushort id, CancellationToken token)
         {

@@ -167,6 +167,10 @@ namespace Koala.Tests
             Assert.Equal(0.01, Host.Panel.VoxelSizeMeters, 9);
             Assert.Equal(0.01, KoalaDocumentData.Load(doc).VoxelSize, 9);
             Assert.Equal("~2.4k voxels", Estimate);
+            // 300 mm across from -0.3 mm: in single precision 300.0000122 mm, still 30 voxels.
+            doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(new Point3d(0, -0.3, 0), new Point3d(100, 299.7, 100)), 1, 1, 1), new Rhino.DocObjects.ObjectAttributes { LayerIndex = doc.Layers.Find("Brick", true) });
+            Click(Host.Panel, "↻");
+            Assert.Equal("~7.2k voxels", Estimate);
             doc.ModelUnitSystem = UnitSystem.Centimeters;
             Assert.Equal("Voxel Size (Centimeters):", Find<Label>(Host.Panel, "Voxel Size (Centimeters):").Text);
             Assert.Equal(1, stepper.Value, 6);

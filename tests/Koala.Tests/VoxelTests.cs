@@ -59,6 +59,8 @@ namespace Koala.Tests
             Assert.Equal(0.1 * 0.05, grid.ContactArea, 1e-9);
             Assert.Single(grid.BcsIn);
             Assert.Single(grid.BcsOut);
+            var wall = Solver3D.Voxelize(new List<KoalaVolume> { new KoalaVolume("wall", new VoxelContent(Slab), Box(0, 0, 0, 0.34f, 0.3f, 0.2f), 1) }, 0.01, null, default);
+            Assert.Equal((34, 30, 20), (wall.Nx, wall.Ny, wall.Nz)); // single-precision vertices: 0.3f is 0.30000001
         }
 
         [Fact]
