@@ -96,12 +96,12 @@ namespace Koala
 
             MinimumSize = new Size(1200, 700);
 
-            // The factory runs once while the menu is built. Every click on the same entry reloads
-            // that same Construction instance and its layer objects.
+            // The factory runs once while the menu is built, for the entry's name, and again on
+            // every click, so each load gets fresh layer objects that no earlier edit touched.
             Command ExCmd(Func<Construction> factory)
             {
                  var constr = factory();
-                 return new Command((s,e) => LoadExample(constr)) { MenuText = constr.Name, Shortcut = Keys.None };
+                 return new Command((s,e) => LoadExample(factory())) { MenuText = constr.Name, Shortcut = Keys.None };
             }
 
             // Menu

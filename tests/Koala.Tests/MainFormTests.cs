@@ -76,6 +76,13 @@ namespace Koala.Tests
                 Assert.Equal(example.UnitLength, Construction.UnitLength);
             }
             Assert.Equal(12, entries.Select(e => e.Text).Distinct().Count());
+
+            OnDialog<EditLayerDialog>(d => { After<NumericStepper>(d, "Thickness").Value = 8; Click(d, "OK"); });
+            DoubleClick(LayerGrid, LayerRows[1]);
+            Assert.Equal(0.08, Construction.Layers[1].Thickness, 9);
+            entries[0].PerformClick();
+            entries[^1].PerformClick(); // a fresh example, without the edit
+            Assert.Equal(Describe(examples[entries[^1].Text].Layers), Describe(Construction.Layers));
         }
 
         [Fact]
