@@ -605,7 +605,7 @@ namespace Koala
         /// <summary>
         /// Replaces the current layers with those of the example, keeping the current construction
         /// object, boundary humidities and mesh size. The boundary rows get fixed temperatures of
-        /// -10 and 20 and surface resistances of 0.04 and 0.13.
+        /// -10 and 20 and surface resistances of 0.04 and 0.13, which the construction takes too.
         /// </summary>
         private void LoadExample(Construction exampleConstruction)
         {
@@ -636,6 +636,10 @@ namespace Koala
              };
              defaultInt.UpdateFromLayer();
              _layers.Add(defaultInt);
+             _construction.OutdoorTemperature = defaultExt.BoundaryTemperature;
+             _construction.Rse = defaultExt.BoundaryResistance;
+             _construction.IndoorTemperature = defaultInt.BoundaryTemperature;
+             _construction.Rsi = defaultInt.BoundaryResistance;
              
              foreach (var layer in exampleConstruction.Layers)
              {

@@ -12,11 +12,10 @@ namespace KoalaSolver
         private const double Inch = 0.0254;
         private static Material M(string key) => MaterialLibrary.Get(key);
 
-        private static Construction Create(string name, double unitLength, double rsi, params Layer[] layers) => new Construction
+        private static Construction Create(string name, double unitLength, params Layer[] layers) => new Construction
         {
             Name = name,
             UnitLength = unitLength,
-            Rsi = rsi,
             Layers = new List<Layer>(layers)
         };
 
@@ -32,7 +31,7 @@ namespace KoalaSolver
         public static Construction GetUSFramingWall(string lumber, double spacing, int bays)
         {
             double depth = lumber == "2x8" ? 7.25 * Inch : 5.5 * Inch;
-            return Create($"US {lumber} Wall {OnCentre(spacing)}", spacing * bays, 0.13,
+            return Create($"US {lumber} Wall {OnCentre(spacing)}", spacing * bays,
                 new HomogeneousLayer(0.5 * Inch, M("vinyl")),
                 new HomogeneousLayer(7.0 / 16 * Inch, M("osb")),
                 Studs(depth, M("fiberglass"), M("timber"), 1.5 * Inch, spacing),
@@ -44,7 +43,7 @@ namespace KoalaSolver
         /// closed-cell spray foam, gypsum board.
         /// </summary>
         public static Construction GetCZ6AUnventedRoof(double spacing, int bays) =>
-            Create($"US CZ6A Unvented Roof {OnCentre(spacing)}", spacing * bays, 0.10,
+            Create($"US CZ6A Unvented Roof {OnCentre(spacing)}", spacing * bays,
                 new HomogeneousLayer(0.25 * Inch, M("shingles")),
                 new HomogeneousLayer(5.0 / 8 * Inch, M("plywood")),
                 Studs(9.25 * Inch, M("ccsf"), M("timber"), 1.5 * Inch, spacing),
@@ -58,7 +57,7 @@ namespace KoalaSolver
         public static Construction GetCZ6AVentedRoof(double spacing, int bays)
         {
             var vent = BoundaryLibrary.GetDefaults().Find(b => b.Name == "Ventilated Cavity");
-            return Create($"US CZ6A Vented Roof {OnCentre(spacing)}", spacing * bays, 0.10,
+            return Create($"US CZ6A Vented Roof {OnCentre(spacing)}", spacing * bays,
                 new HomogeneousLayer(0.25 * Inch, M("shingles")),
                 new HomogeneousLayer(5.0 / 8 * Inch, M("plywood")),
                 new InhomogeneousLayer(2 * Inch, new MaterialSlot(vent), M("timber"), 1.5 * Inch, spacing - 1.5 * Inch, (spacing - 1.5 * Inch) / 2),
@@ -72,7 +71,7 @@ namespace KoalaSolver
         /// OSB as the airtight layer, gypsum board.
         /// </summary>
         public static Construction GetMetricTimberFrameWall(double spacing, int bays) =>
-            Create($"Timber Frame Wall {spacing * 1000:F0} mm", spacing * bays, 0.13,
+            Create($"Timber Frame Wall {spacing * 1000:F0} mm", spacing * bays,
                 new HomogeneousLayer(0.010, M("render")),
                 new HomogeneousLayer(0.060, M("wood_fibre")),
                 Studs(0.160, M("mineral_wool"), M("timber"), 0.060, spacing),
@@ -84,7 +83,7 @@ namespace KoalaSolver
         /// mineral wool, OSB, gypsum board.
         /// </summary>
         public static Construction GetMetricTimberRoof(double spacing, int bays) =>
-            Create($"Timber Rafter Roof {spacing * 1000:F0} mm", spacing * bays, 0.10,
+            Create($"Timber Rafter Roof {spacing * 1000:F0} mm", spacing * bays,
                 new HomogeneousLayer(0.022, M("wood_fibre")),
                 Studs(0.200, M("mineral_wool"), M("timber"), 0.080, spacing),
                 new HomogeneousLayer(0.015, M("osb")),
@@ -94,7 +93,7 @@ namespace KoalaSolver
         /// A masonry wall with external insulation (ETICS): render, EPS, brick, gypsum plaster.
         /// </summary>
         public static Construction GetMetricMasonryWall() =>
-            Create("Masonry Wall with ETICS", 1.0, 0.13,
+            Create("Masonry Wall with ETICS", 1.0,
                 new HomogeneousLayer(0.010, M("render")),
                 new HomogeneousLayer(0.140, M("eps")),
                 new HomogeneousLayer(0.175, M("brick")),
@@ -104,24 +103,19 @@ namespace KoalaSolver
         /// A concrete slab floor over an unheated basement, heat flowing down: XPS below the slab,
         /// reinforced concrete, EPS impact insulation, screed, tiles.
         /// </summary>
-        public static Construction GetMetricConcreteSlabFloor()
-        {
-            var floor = Create("Concrete Slab Floor", 1.0, 0.17,
+        public static Construction GetMetricConcreteSlabFloor() =>
+            Create("Concrete Slab Floor", 1.0,
                 new HomogeneousLayer(0.080, M("xps")),
                 new HomogeneousLayer(0.200, M("concrete")),
                 new HomogeneousLayer(0.040, M("eps")),
                 new HomogeneousLayer(0.060, M("screed")),
                 new HomogeneousLayer(0.010, M("tiles")));
-            floor.Rse = 0.17;
-            floor.OutdoorTemperature = 5;
-            return floor;
-        }
 
         /// <summary>
         /// The construction shown at start: one bay of a timber-frame wall.
         /// </summary>
         public static Construction GetDefaultConstruction() =>
-            Create("Default Wall", 0.625, 0.13,
+            Create("Default Wall", 0.625,
                 new HomogeneousLayer(0.015, M("osb")),
                 Studs(0.160, M("mineral_wool"), M("timber"), 0.060, 0.625),
                 new HomogeneousLayer(0.0125, M("gypsum_board")));

@@ -315,6 +315,10 @@ namespace Koala.Tests
             var c = Construction;
             Assert.Equal((5.0, 0.13, 70.0), (c.OutdoorTemperature, c.Rse, c.OutdoorRelativeHumidity));
             Assert.Equal((20.0, 0.17, 50.0), (c.IndoorTemperature, c.Rsi, c.IndoorRelativeHumidity));
+
+            Menu("File", "Examples", "Metric", "Masonry Wall with ETICS"); // as its rows show, humidities kept
+            Assert.Equal((-10.0, 0.04, 70.0), (c.OutdoorTemperature, c.Rse, c.OutdoorRelativeHumidity));
+            Assert.Equal((20.0, 0.13, 50.0), (c.IndoorTemperature, c.Rsi, c.IndoorRelativeHumidity));
         }
 
         [Fact]
