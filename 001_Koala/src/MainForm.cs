@@ -265,13 +265,14 @@ namespace Koala
             // Settings
             _targetElementSize = new NumericStepper { MinValue = 0.0001, MaxValue = 100, Increment = 0.001, DecimalPlaces = 3, Value = UnitConverter.ToLengthUI(_construction.TargetElementSize) };
             // The stepper shows UI units, and the value is converted back to metres before it is
-            // stored. The mesh size is saved but does not trigger a re-mesh here; the next
-            // discretization picks it up.
+            // stored. A change of mesh size saves the value and re-meshes straight away, as the
+            // unit length does.
             _targetElementSize.ValueChanged += (s,e) => { 
                 if (_suppressSettingEvents) return;
                 _construction.TargetElementSize = UnitConverter.FromLengthUI(_targetElementSize.Value);
                 AppSettingsManager.Settings.LastMeshSizeMeter = _construction.TargetElementSize;
                 AppSettingsManager.Save();
+                UpdateGeometry();
             };
             
             _unitLength = new NumericStepper { MinValue = 0.001, MaxValue = 3000, Increment = 0.1, DecimalPlaces = 2, Value = UnitConverter.ToLengthUI(_construction.UnitLength) };

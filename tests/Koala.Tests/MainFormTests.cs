@@ -144,12 +144,13 @@ namespace Koala.Tests
         }
 
         [Fact]
-        public void MeshSizeAndUnitLengthSteppersAreStoredAndSavedAndUnitLengthRemeshes()
+        public void MeshSizeAndUnitLengthSteppersAreStoredAndSavedAndRemesh()
         {
-            var nodes = Field<List<Node>>(Form, "_nodes");
+            var fine = Field<List<Node>>(Form, "_nodes");
             After<NumericStepper>(Form, "Mesh Size").Value = 1.0;
             Assert.Equal(0.01, Construction.TargetElementSize, 9);
-            Assert.Same(nodes, Field<List<Node>>(Form, "_nodes"));
+            var nodes = Field<List<Node>>(Form, "_nodes");
+            Assert.True(nodes.Count < fine.Count);
 
             After<NumericStepper>(Form, "Unit Length").Value = 40;
             Assert.Equal(0.4, Construction.UnitLength, 9);
