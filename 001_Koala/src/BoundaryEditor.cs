@@ -231,16 +231,13 @@ namespace Koala
 
         private void RefreshList()
         {
-            // A fresh collection drops any sort set from a header click, and the search box
-            // handler still refers to the collection it captured, which is now replaced.
+            // A fresh collection drops any sort set from a header click.
             _items = new FilterCollection<BoundaryItem>(GetItems());
-             // This filter matches Name only, while the constructor's filter also matches
-             // Description, so after any add, edit, remove, load or reset the search no longer
-             // finds text in descriptions.
              _items.Filter = b => 
             {
                 if (string.IsNullOrEmpty(_searchBox.Text)) return true;
-                return b.Name.IndexOf(_searchBox.Text, StringComparison.OrdinalIgnoreCase) >= 0;
+                return b.Name.IndexOf(_searchBox.Text, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                       (b.Description != null && b.Description.IndexOf(_searchBox.Text, StringComparison.OrdinalIgnoreCase) >= 0);
             };
             _grid.DataStore = _items;
         }

@@ -285,8 +285,7 @@ namespace Koala
             var selected = SelectedMaterial;
             if (selected.HasValue)
             {
-                // Removes every entry sharing the name, not only the selected one.
-                _activeLibrary.RemoveAll(m => m.Name == selected.Value.Name);
+                _activeLibrary.Remove(selected.Value);
                 RefreshMaterials();
             }
         }

@@ -370,6 +370,12 @@ namespace Koala.Tests
                 Click(lib, "-");
                 Assert.DoesNotContain(Items<MaterialItem>(grid), m => m.Name == "Cork Board");
 
+                OnDialog<AddMaterialDialog>(a => { Find<TextBox>(a).Text = Material.Brick.Name; Click(a, "Add Material"); });
+                Click(lib, "+");
+                Select<MaterialItem>(grid, m => m.Name == Material.Brick.Name && !m.Material.Equals(Material.Brick));
+                Click(lib, "-");
+                Assert.Equal(Material.Brick, Items<MaterialItem>(grid).Single(m => m.Name == Material.Brick.Name).Material);
+
                 Platform.FileDialogAnswers.Enqueue(file);
                 Click(lib, "Load Lib");
                 Assert.Contains(Items<MaterialItem>(grid), m => m.Name == "Cork Board");
@@ -384,6 +390,7 @@ namespace Koala.Tests
                 Click(d, "Cancel");
             });
             DoubleClick(LayerGrid, LayerRows[0]);
+            Assert.False(Array.Exists(Shown, s => s.StartsWith("[MessageBox Error]")), string.Join("\n", Shown)); // a failed assertion in the dialog
             Assert.Equal(layers, Construction.Layers);
         }
 
@@ -416,6 +423,9 @@ namespace Koala.Tests
                 Click(lib, "+");
                 var cold = Items<BoundaryItem>(grid).Single(b => b.Name == "Cold Store").Boundary;
                 Assert.Equal((-25.0, 0.1, 90.0, BoundaryZone.Exterior, "Freezer room"), (cold.Temperature, cold.SurfaceResistance, cold.RelativeHumidity, cold.Zone, cold.Description));
+                Find<SearchBox>(lib).Text = "attic";
+                Assert.Equal(new[] { "Unheated Space" }, Items<BoundaryItem>(grid).Select(b => b.Name));
+                Find<SearchBox>(lib).Text = "";
 
                 Select<BoundaryItem>(grid, b => b.Name == "Cold Store");
                 OnDialog<EditBoundaryDialog>(e =>
@@ -445,6 +455,7 @@ namespace Koala.Tests
                 Click(d, "Cancel");
             });
             DoubleClick(LayerGrid, Rows[^1]);
+            Assert.False(Array.Exists(Shown, s => s.StartsWith("[MessageBox Error]")), string.Join("\n", Shown)); // a failed assertion in the dialog
             Assert.Equal(indoor, Construction.IndoorTemperature);
         }
 
