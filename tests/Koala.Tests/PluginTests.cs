@@ -330,10 +330,15 @@ namespace Koala.Tests
             {
                 var ramp = After<DropDown>(d, "Color Ramp");
                 ramp.SelectedIndex = ramp.Items.IndexOf(ramp.Items.First(i => i.Text == "Magma"));
+                foreach (var stepper in d.Children.OfType<NumericStepper>().Take(10))
+                    stepper.Value = stepper.MaxValue;
+                Click(d, "Reset to Defaults");
                 Click(d, "Apply");
             });
             Click(Results, "⚙️");
             Assert.Equal(Colormap.Magma, KoalaDocumentData.Load(doc).LegendSettings.ColorMap);
+            double[] Sizes(LegendConfiguration l) => new[] { l.Margin, l.BarWidth, l.BarHeight, l.TextSize, l.LabelSpacing, l.TickSize, l.TickCount, l.RulerTextSize, l.RulerTickSize, l.RulerOffset };
+            Assert.Equal(Sizes(new LegendConfiguration()), Sizes(KoalaDocumentData.Load(doc).LegendSettings));
             Host.Show(Host.Wall(true));
             Host.Show(doc);
             var magma = ColorMapper.GetColor(0, 0, 1, Colormap.Magma);

@@ -15,6 +15,7 @@ namespace KOALAUI
         private string _unitName;
         private Action _onChanged;
         private float _renderScale = 800f;
+        private bool _refreshing;
 
         // Controls
         private NumericStepper _marginStepper;
@@ -78,9 +79,9 @@ namespace KOALAUI
             btnCancel.Click += (s, e) => Close(false);
 
             var btnReset = new Button { Text = "Reset to Defaults" };
-            // Only the appearance and ruler steppers are refreshed. Each refresh raises
-            // ValueChanged, which runs ApplySettings, and that writes the colour ramp, checkboxes
-            // and overrides back from their current controls.
+            // Only the appearance and ruler steppers are refreshed, with no write-back while they
+            // are; NotifyChanged then writes the colour ramp, checkboxes and overrides back from
+            // their current controls.
             btnReset.Click += (s, e) => {
                 _settings.ResetToDefaults(_renderScale);
                 RefreshControls();
@@ -374,6 +375,7 @@ namespace KOALAUI
 
         private void NotifyChanged()
         {
+            if (_refreshing) return;
             // Every control event rewrites the whole configuration, not just the field that
             // changed. ApplySettings must therefore stay free of side effects beyond setting
             // properties.
@@ -383,6 +385,7 @@ namespace KOALAUI
 
         private void RefreshControls()
         {
+            _refreshing = true;
             _marginStepper.Value = _settings.Margin;
             _barWidthStepper.Value = _settings.BarWidth;
             _barHeightStepper.Value = _settings.BarHeight;
@@ -393,6 +396,7 @@ namespace KOALAUI
             _rulerTextStepper.Value = _settings.RulerTextSize;
             _rulerTickStepper.Value = _settings.RulerTickSize;
             _rulerOffsetStepper.Value = _settings.RulerOffset;
+            _refreshing = false;
         }
 
         /// <summary>
