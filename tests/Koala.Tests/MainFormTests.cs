@@ -390,7 +390,6 @@ namespace Koala.Tests
                 Click(d, "Cancel");
             });
             DoubleClick(LayerGrid, LayerRows[0]);
-            Assert.False(Array.Exists(Shown, s => s.StartsWith("[MessageBox Error]")), string.Join("\n", Shown)); // a failed assertion in the dialog
             Assert.Equal(layers, Construction.Layers);
         }
 
@@ -455,7 +454,6 @@ namespace Koala.Tests
                 Click(d, "Cancel");
             });
             DoubleClick(LayerGrid, Rows[^1]);
-            Assert.False(Array.Exists(Shown, s => s.StartsWith("[MessageBox Error]")), string.Join("\n", Shown)); // a failed assertion in the dialog
             Assert.Equal(indoor, Construction.IndoorTemperature);
         }
 

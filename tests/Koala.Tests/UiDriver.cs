@@ -110,8 +110,10 @@ namespace Koala.Tests
 
         protected static void DoubleClick(GridView grid, object item)
         {
-            int row = grid.DataStore.Cast<object>().ToList().IndexOf(item);
+            int row = grid.DataStore.Cast<object>().ToList().IndexOf(item), shown = Platform.Shown.Count;
             Platform.Raise(grid, "CellDoubleClick", new GridCellMouseEventArgs(grid.Columns[1], row, 1, item, MouseButtons.Primary, Keys.None, PointF.Empty));
+            // The program shows what a dialog opened here throws, a failed assertion in it too, as an error box.
+            Assert.DoesNotContain(Platform.Shown.Skip(shown), s => s.StartsWith("[MessageBox Error]"));
         }
 
         protected static void Raise(Widget widget, string eventName, EventArgs e) => Assert.True(Platform.Raise(widget, eventName, e));
