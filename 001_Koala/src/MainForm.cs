@@ -467,7 +467,7 @@ namespace Koala
             UpdateUnitLabels();
             
             // The steppers are refreshed with events suppressed. Otherwise the rounded UI values
-            // would be converted back and overwrite the stored metres, and unit length would also
+            // would be converted back and overwrite the stored metres, and both would also
             // re-mesh.
             _suppressSettingEvents = true;
             try 
