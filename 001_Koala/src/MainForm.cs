@@ -37,6 +37,8 @@ namespace Koala
         /// geometry change clears it again.
         /// </summary>
         private bool _isSimulationRun = false;
+        /// <summary>Counts InvalidateSimulationResults calls, so a run can tell its geometry has changed.</summary>
+        private int _resultsGeneration;
 
         private TextBox _nameBox;
         private NumericStepper _targetElementSize;
@@ -494,7 +496,7 @@ namespace Koala
             // drawn again.
             if (_isSimulationRun && _nodes != null && _elements != null)
             {
-                var (imgGeo, imgTherm, imgFlux, imgGlaser) = RenderResultImages(_nodes, _elements);
+                var (imgGeo, imgTherm, imgFlux, imgGlaser) = RenderResultImages(_construction, _nodes, _elements);
                 _geometryView.Image = ToEtoImage(imgGeo);
                 _thermalView.Image = ToEtoImage(imgTherm);
                 _fluxView.Image = ToEtoImage(imgFlux);
@@ -513,14 +515,14 @@ namespace Koala
         /// Renders the four result images from an already solved mesh. It is called from the
         /// background simulation thread, so it must not touch Eto controls.
         /// </summary>
-        private (SkiaSharp.SKImage Geo, SkiaSharp.SKImage Therm, SkiaSharp.SKImage Flux, SkiaSharp.SKImage Glaser) RenderResultImages(System.Collections.Generic.List<KoalaSolver.Node> nodes, System.Collections.Generic.List<KoalaSolver.Element> elements)
+        private (SkiaSharp.SKImage Geo, SkiaSharp.SKImage Therm, SkiaSharp.SKImage Flux, SkiaSharp.SKImage Glaser) RenderResultImages(Construction construction, System.Collections.Generic.List<KoalaSolver.Node> nodes, System.Collections.Generic.List<KoalaSolver.Element> elements)
         {
             bool isImperial = UnitSettings.CurrentSysEnum == UnitSysEnum.Imperial;
             return (
-                KoalaSolver.SkiaExporter.ExportToImage(_construction, nodes, elements, VisualizationType.Geometry, Colormap.Viridis, null, null, true, isImperial),
-                KoalaSolver.SkiaExporter.ExportToImage(_construction, nodes, elements, VisualizationType.Temperature, Colormap.Viridis, null, null, true, isImperial),
-                KoalaSolver.SkiaExporter.ExportToImage(_construction, nodes, elements, VisualizationType.HeatFlux, Colormap.Magma, null, null, true, isImperial),
-                KoalaSolver.SkiaExporter.ExportToImage(_construction, nodes, elements, VisualizationType.Humidity, Colormap.Humidity, null, null, true, isImperial)
+                KoalaSolver.SkiaExporter.ExportToImage(construction, nodes, elements, VisualizationType.Geometry, Colormap.Viridis, null, null, true, isImperial),
+                KoalaSolver.SkiaExporter.ExportToImage(construction, nodes, elements, VisualizationType.Temperature, Colormap.Viridis, null, null, true, isImperial),
+                KoalaSolver.SkiaExporter.ExportToImage(construction, nodes, elements, VisualizationType.HeatFlux, Colormap.Magma, null, null, true, isImperial),
+                KoalaSolver.SkiaExporter.ExportToImage(construction, nodes, elements, VisualizationType.Humidity, Colormap.Humidity, null, null, true, isImperial)
             );
         }
 
@@ -596,6 +598,7 @@ namespace Koala
             _nodes = null;
             _elements = null;
             _isSimulationRun = false;
+            _resultsGeneration++;
         }
 
         private void InitializeDefaultConstruction()
@@ -942,6 +945,8 @@ namespace Koala
                 dialog.ShowModal(this);
                 return;
             }
+            // A run asked for by a view or export button while one is in progress does nothing.
+            if (_simulateBtn != null && !_simulateBtn.Enabled) return;
 
             // Any platform other than Win32NT is reported as "mac".
             string osName = Environment.OSVersion.Platform == PlatformID.Win32NT ? "win" : "mac";
@@ -953,6 +958,10 @@ namespace Koala
             // The button stays disabled until the finally block, so a second run cannot start
             // while one is in progress.
             if (_simulateBtn != null) _simulateBtn.Enabled = false;
+            // The worker solves a copy, so layer edits on the UI thread cannot reach it; an edit
+            // invalidates the results, and this run's results are then dropped.
+            var construction = _construction.Clone();
+            int generation = _resultsGeneration;
 
             try
             {
@@ -969,7 +978,7 @@ namespace Koala
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     // A fresh mesh is built into locals rather than into _nodes and _elements. The
                     // fields change only on the UI thread once the whole run has succeeded.
-                    Solver.Discretize(_construction, out var nodes, out var elements);
+                    Solver.Discretize(construction, out var nodes, out var elements);
                     sw.Stop();
                     Console.WriteLine($"Discretization: {sw.ElapsedMilliseconds} ms");
                     Console.WriteLine($"Generated {nodes.Count} nodes and {elements.Count} elements.");
@@ -978,12 +987,12 @@ namespace Koala
                     // 2. Solve
                     Console.WriteLine("Solving thermal field...");
                     sw.Restart();
-                    Solver.Solve(_construction, nodes, elements);
+                    Solver.Solve(construction, nodes, elements);
                     sw.Stop();
                     Console.WriteLine($"Heat Transfer: {sw.ElapsedMilliseconds} ms");
                     
                     // 3. Calculate FEM U-Value
-                    double uValueFEM = Solver.CalculateFemUValue(_construction, nodes);
+                    double uValueFEM = Solver.CalculateFemUValue(construction, nodes);
                     
                     // 4. Glaser 2D Analysis
                     Console.WriteLine("Running Glaser 2D Analysis...");
@@ -991,7 +1000,7 @@ namespace Koala
                     // belongs to nodes[i].
                     var temps = nodes.Select(n => n.Temperature).ToArray();
                     sw.Restart();
-                    var glaserRes = Glaser2D.Calculate(_construction, nodes, elements, temps);
+                    var glaserRes = Glaser2D.Calculate(construction, nodes, elements, temps);
                     sw.Stop();
                     Console.WriteLine($"Glaser Analysis: {sw.ElapsedMilliseconds} ms");
 
@@ -1003,12 +1012,13 @@ namespace Koala
 
                     // 5. Visualization
                     Console.WriteLine("Generating visualizations...");
-                    var (imgGeo, imgTherm, imgFlux, imgGlaser) = RenderResultImages(nodes, elements);
+                    var (imgGeo, imgTherm, imgFlux, imgGlaser) = RenderResultImages(construction, nodes, elements);
 
                     // Results are handed to the UI in one queued call, so the views, the fields
                     // and _isSimulationRun change together. This call is queued before the ISO
                     // labels and the final switch to Thermal.
                     Application.Instance.AsyncInvoke(() => {
+                        if (generation != _resultsGeneration) return;
                         _nodes = nodes;
                         _elements = elements;
                         _glaserResult = glaserRes;
@@ -1033,11 +1043,12 @@ namespace Koala
                     try
                     {
                         sw.Restart();
-                        var isoResult = Iso13786Calculator.Calculate(_construction, _construction.Rsi, _construction.Rse, 24.0);
+                        var isoResult = Iso13786Calculator.Calculate(construction, construction.Rsi, construction.Rse, 24.0);
                         sw.Stop();
                         Console.WriteLine($"Dynamic Properties (ISO 13786): {sw.ElapsedMilliseconds} ms");
                         
                         Application.Instance.AsyncInvoke(() => {
+                            if (generation != _resultsGeneration) return;
                             _resDecrementFactor.Text = $"{isoResult.DecrementFactor:F3}";
                             _resTimeShift.Text = $"{isoResult.TimeShiftPeriodic:F2} h";
                             _resAdmittance.Text = UnitConverter.FormatAdmittance(isoResult.InternalAdmittance, "F3");
@@ -1060,6 +1071,7 @@ namespace Koala
                     }
 
                     Application.Instance.AsyncInvoke(() => {
+                        if (generation != _resultsGeneration) return;
                         _progressBar.Value = 100;
                         // Showing Thermal here does not start another run, because
                         // _isSimulationRun has already been set by the earlier queued call.
@@ -1091,10 +1103,11 @@ namespace Koala
 
         /// <summary>
         /// The Skia image is encoded to PNG at quality 100 and decoded into an Eto bitmap. The
-        /// encoded data is disposed once the bitmap has been built from it.
+        /// Skia image and the encoded data are disposed once the bitmap has been built from them.
         /// </summary>
         private Eto.Drawing.Image ToEtoImage(SkiaSharp.SKImage skImage)
         {
+            using (skImage)
             using (var encoded = skImage.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
             {
                 return new Eto.Drawing.Bitmap(encoded.AsStream());
@@ -1369,6 +1382,8 @@ namespace Koala
                 if (!_isSimulationRun)
                 {
                     await RunSimulation();
+                    // The run ends by showing Thermal, so the asked-for view and its buttons are set again.
+                    if (_isSimulationRun) { SwitchView(viewName); return; }
                 }
             }
 

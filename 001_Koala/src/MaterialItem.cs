@@ -29,6 +29,10 @@ namespace Koala
         public double SortSpecificHeat => Material.SpecificHeat;
         public double SortMu => Material.Mu;
 
+        /// <summary>The 32 px grid preview, drawn once per item rather than on every paint.</summary>
+        public Image Preview => _preview ??= EditLayerDialog.CreateMaterialPreview(Material, 32, 32);
+        private Image _preview;
+
         public MaterialItem(Material material)
         {
             Material = material;

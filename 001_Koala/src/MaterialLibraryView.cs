@@ -67,7 +67,7 @@ namespace Koala
                 Width = 50,
                 DataCell = new ImageTextCell
                 {
-                    ImageBinding = Binding.Delegate<MaterialItem, Image>(m => EditLayerDialog.CreateMaterialPreview(m.Material, 32, 32))
+                    ImageBinding = Binding.Delegate<MaterialItem, Image>(m => m.Preview)
                 }
             });
 

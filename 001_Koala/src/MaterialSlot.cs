@@ -101,7 +101,7 @@ namespace Koala
                 if (e.Buttons == MouseButtons.Primary) 
                 {
                     // Open Unified Dialog, pre-selecting current boundary if applicable
-                    var dlg = new UnifiedSelectionDialog(IsBoundary);
+                    using var dlg = new UnifiedSelectionDialog(IsBoundary);
                     // A cancelled dialog returns something that is neither a Material nor a
                     // BoundaryCondition, so the slot keeps its current content.
                     var result = dlg.ShowModal(this);

@@ -90,6 +90,9 @@ namespace KoalaSolver
         public void Save(string path) => KoalaJson.SaveToFile(path, FormatName, 1, this);
 
         public static Construction Load(string path) => KoalaJson.LoadFromFile<Construction>(path);
+
+        /// <summary>A deep copy through the file format, for a run on another thread.</summary>
+        public Construction Clone() => KoalaJson.LoadFromString<Construction>(KoalaJson.Serialize(FormatName, 1, this));
     }
 
     public static class UnitConversions
