@@ -72,6 +72,14 @@ namespace KoalaRh
              RhinoDoc.DocumentPropertiesChanged += OnDocumentPropertiesChanged;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            RhinoDoc.EndOpenDocument -= OnReset;
+            RhinoDoc.NewDocument -= OnReset;
+            RhinoDoc.DocumentPropertiesChanged -= OnDocumentPropertiesChanged;
+            base.Dispose(disposing);
+        }
+
 
         /// <summary>
         /// Ignores events from documents other than the one the panel currently shows.
@@ -492,7 +500,7 @@ namespace KoalaRh
 
             // A new token source per run; the cancel button cancels only the run currently in
             // progress.
-            _simCts = new System.Threading.CancellationTokenSource();
+            var cts = _simCts = new System.Threading.CancellationTokenSource();
 
             try
             {
@@ -525,10 +533,13 @@ namespace KoalaRh
             finally
             {
                 // Runs on every path, so the cancel button never stays visible and the token
-                // source is always released.
-                _btnCancelSim.Visible = false;
-                _simCts?.Dispose();
-                _simCts = null;
+                // source is always released; a run started meanwhile keeps its own button and source.
+                if (_simCts == cts)
+                {
+                    _btnCancelSim.Visible = false;
+                    _simCts = null;
+                }
+                cts.Dispose();
             }
         }
 

@@ -309,7 +309,9 @@ namespace KoalaRh
 
                     // Rewound so the Bitmap reads the PNG from the start.
                     ms.Position = 0;
+                    var previous = _imageView.Image;
                     _imageView.Image = new Bitmap(ms);
+                    previous?.Dispose();
                 }
             }
             catch (Exception ex)

@@ -64,9 +64,9 @@ namespace KoalaRh
         /// </summary>
         public static System.Drawing.Color GetTurboColor(double val, double min, double max)
         {
-            // When min equals max the division yields NaN or infinity; a NaN passes both clamps.
+            // When min equals max the division yields NaN or infinity; a NaN counts as min.
             double t = (val - min) / (max - min);
-            if (t < 0) t = 0;
+            if (t < 0 || double.IsNaN(t)) t = 0;
             if (t > 1) t = 1;
             
             int r = (int)(255 * t);

@@ -19,6 +19,7 @@ namespace KoalaRh.Controls
         private ObservableCollection<KoalaLayerViewModel> _data;
         private PointF? _dragStart;
         private bool _isLoading = false;
+        private int _loadSerial;
         private uint _currentDocSn = 0;
 
         public ObservableCollection<KoalaLayerViewModel> LayerData => _data;
@@ -60,6 +61,7 @@ namespace KoalaRh.Controls
             if (doc == null) return;
 
             _isLoading = true;
+            int serial = ++_loadSerial;
             try
             {
                 var storedSettings = KoalaDocumentData.Load(doc);
@@ -78,11 +80,12 @@ namespace KoalaRh.Controls
 
                 // The rows are rebuilt later on the UI thread, from the layer and settings
                 // snapshots taken above. _isLoading stays true until that callback finishes. If
-                // the callback finds the flag cleared, it does nothing; the catch below clears the
-                // flag when building the snapshot throws.
+                // the callback finds the flag cleared, or a later refresh has queued its own
+                // callback, it does nothing; the catch below clears the flag when building the
+                // snapshot throws.
                 Application.Instance.AsyncInvoke(() =>
                 {
-                    if (!_isLoading) return;
+                    if (!_isLoading || serial != _loadSerial) return;
 
                     _data.Clear();
                     var processedIds = new HashSet<Guid>();
@@ -324,7 +327,7 @@ namespace KoalaRh.Controls
         {
             try
             {
-                var bitmap = Koala.EditLayerDialog.CreateMaterialPreview(mat, (int)rect.Width, (int)rect.Height);
+                using var bitmap = Koala.EditLayerDialog.CreateMaterialPreview(mat, (int)rect.Width, (int)rect.Height);
 
                 // Draw bitmap at rect location
                 g.DrawImage(bitmap, rect.Location);
