@@ -336,6 +336,8 @@ namespace Koala.Tests
                 Click(d, "Apply");
             });
             Click(Results, "⚙️");
+            OnDialog<LegendSettingsDialog>(d => Click(d, "Apply"));
+            Click(Results, "⚙️");
             Assert.Equal(Colormap.Magma, KoalaDocumentData.Load(doc).LegendSettings.ColorMap);
             double[] Sizes(LegendConfiguration l) => new[] { l.Margin, l.BarWidth, l.BarHeight, l.TextSize, l.LabelSpacing, l.TickSize, l.TickCount, l.RulerTextSize, l.RulerTickSize, l.RulerOffset };
             Assert.Equal(Sizes(new LegendConfiguration()), Sizes(KoalaDocumentData.Load(doc).LegendSettings));

@@ -232,7 +232,7 @@ namespace KOALAUI
             // Enum.TryParse.
             _cmapDropDown.Items.Add("Default");
             foreach (var name in Enum.GetNames(typeof(Colormap))) _cmapDropDown.Items.Add(name);
-            if (_settings.ColorMap.HasValue) _cmapDropDown.SelectedValue = _settings.ColorMap.Value.ToString();
+            if (_settings.ColorMap.HasValue) _cmapDropDown.SelectedKey = _settings.ColorMap.Value.ToString();
             else _cmapDropDown.SelectedIndex = 0;
             _cmapDropDown.SelectedValueChanged += (s, e) => NotifyChanged();
 
