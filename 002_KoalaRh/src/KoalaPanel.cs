@@ -512,9 +512,14 @@ namespace KoalaRh
                     (progress) => SimProgressBar.Value = progress,
                     _simCts.Token);
 
-                if (result != null)
+                // A document switched away from during the run gets the result in its saved state.
+                if (result != null && doc.RuntimeSerialNumber == _currentDocSn)
                 {
                     SetResults(result);
+                }
+                else if (result != null && _states.TryGetValue(doc.RuntimeSerialNumber, out var docState))
+                {
+                    docState.Grid = result;
                 }
 
                 // Keeps the finished progress bar visible for two seconds before hiding it.
