@@ -976,7 +976,7 @@ namespace KoalaRh
         private Color MapColor(double val, double min, double max, Colormap map)
         {
             var rgb = ColorMapper.GetColor(val, min, max, map);
-            return Color.FromArgb((int)rgb.R, (int)rgb.G, (int)rgb.B);
+            return Color.FromArgb(rgb.Red, rgb.Green, rgb.Blue);
         }
 
         /// <summary>

@@ -45,18 +45,4 @@ namespace KoalaSolver
             return new SKColor(Channel(16), Channel(8), Channel(0));
         }
     }
-
-    /// <summary>
-    /// <c>R</c>, <c>G</c>, <c>B</c> on <see cref="SKColor"/> (whose own names are Red, Green, Blue),
-    /// as the plug-in's display reads a mapped colour.
-    /// </summary>
-    public static class SKColorChannels
-    {
-        extension(SKColor c)
-        {
-            public byte R => c.Red;
-            public byte G => c.Green;
-            public byte B => c.Blue;
-        }
-    }
 }

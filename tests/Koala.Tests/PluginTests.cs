@@ -344,7 +344,7 @@ namespace Koala.Tests
             Host.Show(Host.Wall(true));
             Host.Show(doc);
             var magma = ColorMapper.GetColor(0, 0, 1, Colormap.Magma);
-            Assert.Equal(System.Drawing.Color.FromArgb(magma.R, magma.G, magma.B), doc.Views.LastDrawn.FalseColorMeshes[1].VertexColors[0]);
+            Assert.Equal(System.Drawing.Color.FromArgb(magma.Red, magma.Green, magma.Blue), doc.Views.LastDrawn.FalseColorMeshes[1].VertexColors[0]);
         }
 
         [Fact]
