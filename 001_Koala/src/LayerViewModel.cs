@@ -115,9 +115,9 @@ namespace Koala
                 double fBase = 1.0 - fSec;
                 // This is an area-weighted conductivity, not a resistance. For example, 0.13·0.083
                 // + 0.04·0.917 ≈ 0.0475, so a 0.1 thickness gives R ≈ 2.105.
-                double rAvg = (mix.SecondaryMaterial.Conductivity * fSec) + (mix.BaseMaterial.Conductivity * fBase);
+                double lambdaAvg = (mix.SecondaryMaterial.Conductivity * fSec) + (mix.BaseMaterial.Conductivity * fBase);
                 
-                double valR = UnitConverter.ToRValueUI(Layer.Thickness / rAvg);
+                double valR = UnitConverter.ToRValueUI(Layer.Thickness / lambdaAvg);
                 RValue = $"{valR:F3} (Avg)";
                 
                 Ratio = $"{fSec * 100:F0}% / {fBase * 100:F0}%";

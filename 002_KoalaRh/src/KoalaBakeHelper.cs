@@ -12,10 +12,10 @@ public class KoalaBakeHelper
         // 1. Create Layer
         var layerName = "KoalaResult";
         var layerIndex = EnsureLayer(doc, layerName, System.Drawing.Color.Black);
-        var matId = EnsureLayer(doc, "Material", System.Drawing.Color.Gray, layerIndex);
-        var tempId = EnsureLayer(doc, "Temperature", System.Drawing.Color.Red, layerIndex);
-        var fluxId = EnsureLayer(doc, "Flux", System.Drawing.Color.Orange, layerIndex);
-        var vapId = EnsureLayer(doc, "Vapor", System.Drawing.Color.Blue, layerIndex);
+        var matLayerIndex = EnsureLayer(doc, "Material", System.Drawing.Color.Gray, layerIndex);
+        var tempLayerIndex = EnsureLayer(doc, "Temperature", System.Drawing.Color.Red, layerIndex);
+        var fluxLayerIndex = EnsureLayer(doc, "Flux", System.Drawing.Color.Orange, layerIndex);
+        var vapLayerIndex = EnsureLayer(doc, "Vapor", System.Drawing.Color.Blue, layerIndex);
 
         var matCloud = new Rhino.Geometry.PointCloud();
         var tempCloud = new Rhino.Geometry.PointCloud();
@@ -56,25 +56,25 @@ public class KoalaBakeHelper
         // Empty clouds are skipped so that no empty object is added to a layer.
         if (matCloud.Count > 0)
         {
-            var attr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = matId };
+            var attr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = matLayerIndex };
             doc.Objects.AddPointCloud(matCloud, attr);
         }
 
         if (tempCloud.Count > 0)
         {
-            var attr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = tempId };
+            var attr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = tempLayerIndex };
             doc.Objects.AddPointCloud(tempCloud, attr);
         }
 
         if (fluxCloud.Count > 0)
         {
-            var attr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = fluxId };
+            var attr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = fluxLayerIndex };
             doc.Objects.AddPointCloud(fluxCloud, attr);
         }
 
         if (vapCloud.Count > 0)
         {
-            var attr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = vapId };
+            var attr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = vapLayerIndex };
             doc.Objects.AddPointCloud(vapCloud, attr);
         }
 
@@ -85,7 +85,7 @@ public class KoalaBakeHelper
         MessageBox.Show($"Baked {matCloud.Count} voxels to Rhino.", "Koala Bake", MessageBoxType.Information);
     }
 
-    private static int EnsureLayer(Rhino.RhinoDoc doc, string name, System.Drawing.Color color, int parentId = -1)
+    private static int EnsureLayer(Rhino.RhinoDoc doc, string name, System.Drawing.Color color, int parentIndex = -1)
     {
         // FindName matches by name alone, so an existing layer with this name is reused wherever
         // it sits in the tree, and its colour and parent are left as they are.
@@ -98,11 +98,10 @@ public class KoalaBakeHelper
             Color = color
         };
 
-        if (parentId >= 0)
+        if (parentIndex >= 0)
         {
-            // parentId is a layer index, not a Guid; the parent's Id is looked up so the new layer
-            // nests under it.
-            newLayer.ParentLayerId = doc.Layers[parentId].Id;
+            // The parent's Id is looked up from its index so the new layer nests under it.
+            newLayer.ParentLayerId = doc.Layers[parentIndex].Id;
         }
 
         // Add returns the new layer's index, or a negative value if the table rejects it; callers

@@ -680,9 +680,9 @@ namespace KoalaRh
                     AddFlux(i, j-1);
                     AddFlux(i-1, j);
                     AddFlux(i, j);
-                    double valC = (count > 0) ? sum / count : 0.0;
-                    if (imperial) valC = valC * 0.316998;
-                    return valC;
+                    double flux = (count > 0) ? sum / count : 0.0;
+                    if (imperial) flux = flux * 0.316998;
+                    return flux;
                 };
             } else {
                 currentMin = imperial ? UnitConversions.CToF(minVal) : minVal;
@@ -883,8 +883,8 @@ namespace KoalaRh
 
             if (state.Grid == null) return;
             var slice = state.Grid.GetSlice(state.Axis, state.SliceIndex);
-            double get_min = double.MaxValue;
-            double get_max = double.MinValue;
+            double scanMin = double.MaxValue;
+            double scanMax = double.MinValue;
             bool found = false;
 
             // Always auto-compute if not bounded, but prioritize user overrides fully or partially
@@ -899,12 +899,12 @@ namespace KoalaRh
                         // the flux range. If none are found, 0..10 is used.
                         if (fid == 0 || !slice.Palette[fid - 1].IsMaterial) continue;
                         double val = slice.FluxMagnitudes[i, j];
-                        if (val < get_min) get_min = val;
-                        if (val > get_max) get_max = val;
+                        if (val < scanMin) scanMin = val;
+                        if (val > scanMax) scanMax = val;
                         found = true;
                     }
                 if (!found) { min = 0; max = 10; }
-                else { min = get_min; max = get_max; }
+                else { min = scanMin; max = scanMax; }
             }
             else if (state.Mode == VisualizationType.Temperature)
             {
@@ -916,8 +916,8 @@ namespace KoalaRh
                         if (content.IsBoundaryCondition && content.BoundaryCondition != null)
                         {
                             double t = content.BoundaryCondition.Temperature;
-                            if (t < get_min) get_min = t;
-                            if (t > get_max) get_max = t;
+                            if (t < scanMin) scanMin = t;
+                            if (t > scanMax) scanMax = t;
                             found = true;
                         }
                     }
@@ -926,13 +926,13 @@ namespace KoalaRh
                 if (found)
                 {
                     // Expand a too narrow boundary condition range
-                    if (Math.Abs(get_max - get_min) < 1.0) 
+                    if (Math.Abs(scanMax - scanMin) < 1.0) 
                     {
-                         get_min -= 0.5;
-                         get_max += 0.5;
+                         scanMin -= 0.5;
+                         scanMax += 0.5;
                     }
-                    min = get_min;
-                    max = get_max;
+                    min = scanMin;
+                    max = scanMax;
                 }
                 else
                 {
@@ -947,12 +947,12 @@ namespace KoalaRh
                                 slice.NodeTemperatures[i, j] + slice.NodeTemperatures[i + 1, j] +
                                 slice.NodeTemperatures[i, j + 1] + slice.NodeTemperatures[i + 1, j + 1]
                             );
-                            if (val < get_min) get_min = val;
-                            if (val > get_max) get_max = val;
+                            if (val < scanMin) scanMin = val;
+                            if (val > scanMax) scanMax = val;
                             found = true;
                         }
                     if (!found) { min = 0; max = 30; }
-                    else { min = get_min; max = get_max; }
+                    else { min = scanMin; max = scanMax; }
                 }
             }
             else if (state.Mode == VisualizationType.RelativeHumidity)

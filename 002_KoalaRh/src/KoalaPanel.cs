@@ -457,8 +457,8 @@ namespace KoalaRh
             minT = 0; maxT = 100;
             if(grid==null || grid.Temperatures == null) return;
             
-            double mi = double.MaxValue;
-            double ma = double.MinValue;
+            double min = double.MaxValue;
+            double max = double.MinValue;
             
             bool hasData = false;
             int len = grid.Temperatures.Length;
@@ -469,16 +469,16 @@ namespace KoalaRh
                 // range stays 0 to 100.
                 if(t > -200) // Valid threshold
                 {
-                    if(t < mi) mi = t; 
-                    if(t > ma) ma = t; 
+                    if(t < min) min = t; 
+                    if(t > max) max = t; 
                     hasData = true;
                 }
             }
             
             if(hasData) 
             { 
-                minT = mi; 
-                maxT = ma; 
+                minT = min; 
+                maxT = max; 
             }
         }
 
@@ -504,7 +504,7 @@ namespace KoalaRh
 
             try
             {
-                TrackSimulationEventAsync();
+                TrackSimulationEvent();
                 
                 var result = await Logic.KoalaSimulationRunner.RunSimulationAsync(doc, this.LayerData.ToList(), this.VoxelSizeMeters,
                     (status) => SetStatus(status),
@@ -553,7 +553,7 @@ namespace KoalaRh
             _simCts?.Cancel();
         }
 
-        private void TrackSimulationEventAsync()
+        private void TrackSimulationEvent()
         {
             string rhinoVersion = "unknown";
             string pluginVersion = "unknown";

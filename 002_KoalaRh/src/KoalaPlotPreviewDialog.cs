@@ -242,8 +242,8 @@ namespace KoalaRh
 
                 var slice = _grid.GetSlice(_axis, _sliceIndex);
                 
-                double sReq = slice.Width;
-                double sVert = slice.Height;
+                double sliceWidth = slice.Width;
+                double sliceHeight = slice.Height;
                 
                 // Calculate dynamic scale to fit image view area. 
                 // We reserve space for legend.
@@ -256,8 +256,8 @@ namespace KoalaRh
                 // Pixels per model unit that fit the slice beside the legend. For a 2 by 1 slice
                 // in an 880 by 680 view: (860-200)/2 = 330 and (660-100)/1 = 560, so the scale is
                 // 330.
-                float scaleX = (float)((width - reserveLegendW) / sReq);
-                float scaleY = (float)((height - reserveLegendH) / sVert);
+                float scaleX = (float)((width - reserveLegendW) / sliceWidth);
+                float scaleY = (float)((height - reserveLegendH) / sliceHeight);
                 float newScale = Math.Min(scaleX, scaleY);
                 // The floor keeps small windows from producing a tiny or negative scale; the image
                 // may then exceed the view.

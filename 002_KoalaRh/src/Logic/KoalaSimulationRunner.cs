@@ -170,9 +170,9 @@ namespace KoalaRh.Logic
 
                 // Widened to long before multiplying so a large grid's voxel count cannot overflow
                 // int.
-                long totalVoxels2 = (long)grid!.Nx * grid.Ny * grid.Nz;
+                long totalVoxels = (long)grid!.Nx * grid.Ny * grid.Nz;
 
-                logCallback?.Invoke($"Grid: {grid.Nx}×{grid.Ny}×{grid.Nz} ({totalVoxels2:N0} voxels) in {phaseSw.ElapsedMilliseconds}ms");
+                logCallback?.Invoke($"Grid: {grid.Nx}×{grid.Ny}×{grid.Nz} ({totalVoxels:N0} voxels) in {phaseSw.ElapsedMilliseconds}ms");
 
                 phaseSw.Restart();
 
