@@ -198,7 +198,7 @@ namespace Koala
             materialsTab.Add(_profileSettings);
 
             // Null entries act as flexible spacers in the DynamicLayout.
-            materialsTab.Add((Control)null);
+            materialsTab.Add(null);
 
             materialsTab.Add(_lblPrimarySlot);
             materialsTab.Add(_primarySlot);
@@ -209,7 +209,7 @@ namespace Koala
             materialsTab.Add(_lblInfillSlot);
             materialsTab.Add(_infillSlot);
 
-            materialsTab.Add((Control)null);
+            materialsTab.Add(null);
 
             _libraryTabs = new TabControl();
             _libraryTabs.Pages.Add(new TabPage { Text = "Materials", Content = _materialLibraryView });
@@ -461,9 +461,9 @@ namespace Koala
                 double t_w = UnitConverter.FromLengthUI(webUI);
                 // Enum.Parse and int.Parse depend on every ListItem key being an exact
                 // StudProfileType name or an integer that matches a ProfileRotation value.
-                string pKey = ((ListItem)_profileTypeDropdown.Items[_profileTypeDropdown.SelectedIndex]).Key;
+                string pKey = _profileTypeDropdown.Items[_profileTypeDropdown.SelectedIndex].Key;
                 StudProfileType pType = (StudProfileType)Enum.Parse(typeof(StudProfileType), pKey);
-                string rKey = ((ListItem)_rotationDropdown.Items[_rotationDropdown.SelectedIndex]).Key;
+                string rKey = _rotationDropdown.Items[_rotationDropdown.SelectedIndex].Key;
                 ProfileRotation rot = (ProfileRotation)int.Parse(rKey);
                 // A checkbox in the indeterminate (null) state is treated as unflipped.
                 bool flipX = _flipX.Checked ?? false;
@@ -523,10 +523,10 @@ namespace Koala
             // The paint can run before any profile type is selected, or with a key that is not a
             // StudProfileType name. In either case it stops once the background is cleared.
             if (typeIdx < 0) return;
-            var typeKey = ((ListItem)_profileTypeDropdown.Items[typeIdx]).Key;
+            var typeKey = _profileTypeDropdown.Items[typeIdx].Key;
             if (!Enum.TryParse<StudProfileType>(typeKey, out var profileType)) return;
 
-            var rotKey = ((ListItem)_rotationDropdown.Items[_rotationDropdown.SelectedIndex]).Key;
+            var rotKey = _rotationDropdown.Items[_rotationDropdown.SelectedIndex].Key;
             var rot = (ProfileRotation)int.Parse(rotKey);
             bool fx = _flipX.Checked ?? false;
             bool fy = _flipY.Checked ?? false;

@@ -438,7 +438,7 @@ namespace KoalaRh
                 long total = (long)nx * ny * nz;
                 
                 string suffix = "";
-                double val = (double)total;
+                double val = total;
                 if (total > 1000000) { val /= 1000000.0; suffix = "M"; }
                 else if (total > 1000) { val /= 1000.0; suffix = "k"; }
                 

@@ -139,15 +139,13 @@ namespace KoalaRh.Logic
 
                 // Solver progress messages are marshalled to the UI thread
 
-                var logCb = logCallback;
-
                 // The solver calls this from a worker thread, so each message is posted to the Eto
                 // UI thread without waiting, and logCallback only ever runs there.
                 Action<string> internalProgress = msg =>
 
                 {
 
-                    Application.Instance.AsyncInvoke(() => logCb?.Invoke(msg));
+                    Application.Instance.AsyncInvoke(() => logCallback?.Invoke(msg));
 
                 };
 
