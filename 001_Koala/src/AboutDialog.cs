@@ -33,7 +33,7 @@ public class AboutDialog : Dialog<DialogResult>
             }
         }
         catch { }
-        // --- 2. HEADER TEXT ---
+        // Header text
         var assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
         string buildVersion = assemblyVersion != null
             ? $"{assemblyVersion.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}"

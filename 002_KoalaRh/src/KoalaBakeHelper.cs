@@ -9,7 +9,7 @@ public class KoalaBakeHelper
         // Nothing is created, not even layers, when there is no grid.
         if (grid == null) return;
 
-        // 1. Create Layer
+        // Create layers
         var layerName = "KoalaResult";
         var layerIndex = EnsureLayer(doc, layerName, System.Drawing.Color.Black);
         var matLayerIndex = EnsureLayer(doc, "Material", System.Drawing.Color.Gray, layerIndex);

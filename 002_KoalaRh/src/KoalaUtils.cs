@@ -21,8 +21,8 @@ namespace KoalaRh
         }
 
         /// <summary>
-        /// Sets the session unit system from the model units: imperial models use SI_IP, all others
-        /// SI. A null document leaves it unchanged.
+        /// Sets the session unit system from the model units: imperial models use Imperial, all others
+        /// Metric. A null document leaves it unchanged.
         /// </summary>
         public static void SyncUnitSettings(RhinoDoc doc)
         {

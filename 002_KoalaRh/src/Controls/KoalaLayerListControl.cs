@@ -494,7 +494,7 @@ namespace KoalaRh.Controls
             if (_grid.SelectedItem is KoalaLayerViewModel vm)
             {
                 int index = _data.IndexOf(vm);
-                // The top row cannot move up, and the bottom row cannot move down (line 456).
+                // The top row cannot move up, and the bottom row cannot move down.
                 // Either case ends without saving.
                 if (index > 0)
                 {

@@ -21,7 +21,7 @@ namespace KoalaRh.Controls
         private Button _btnThermal;
         private Button _btnFlux;
         private Button _btnRH;
-        private Button _btnShowIn3D; // New Toggle
+        private Button _btnShowIn3D;
         private VoxelGrid _currentGrid;
         private KoalaDisplayConduit _conduit;
         private uint _currentDocSn;

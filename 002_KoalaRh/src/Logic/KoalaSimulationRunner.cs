@@ -226,7 +226,7 @@ namespace KoalaRh.Logic
 
 
 
-                // ── Unit-system-aware U-value display (computed once, reused below) ──
+                // ── Unit-system-aware U-value display ──
 
                 bool useImperial = KoalaUtils.IsImperial(doc);
 
